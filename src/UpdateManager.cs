@@ -82,13 +82,19 @@ namespace NotificationSender
                             if (DateTime.Now - _lastUpdateCheck >= _updateCheckInterval)
                             {
                                 Log("?? Checking for updates...");
-                                CheckForUpdates();
+                                var updateInfo = CheckForUpdates();
+                                if (updateInfo != null)
+                                    DownloadAndApplyUpdate(updateInfo);
                                 
                                 _lastUpdateCheck = DateTime.Now;
                             }
                             
                             // Check every hour
                             System.Threading.Thread.Sleep(TimeSpan.FromHours(1));
+                        }
+                        catch (System.Threading.ThreadAbortException)
+                        {
+                            throw; // stopping: don't sleep in the catch (it holds up the abort)
                         }
                         catch (Exception ex)
                         {

@@ -31,6 +31,12 @@ namespace NotificationSender
         public DateTime CreatedAt { get; set; } = DateTime.Now;
     }
 
+    public enum MessagePriority
+    {
+        HighPriority,
+        Regular
+    }
+
     /// <summary>
     /// Tracks which notifications have been run to prevent duplicates after service restart
     /// </summary>

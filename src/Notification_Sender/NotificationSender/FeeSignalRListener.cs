@@ -176,7 +176,7 @@ namespace NotificationSender
                                 SendFeeReceiptWhatsApp(job);
 
                                 // ✅ PERSIST AFTER EVERY SEND
-                                PersistQueue();
+                                PersistentQueueStore.Save(_queue.ToList()); // not throttled: a sent job must leave the store
 
                                 LogInfo($"[Message #{loopCounter}] ✅ Sent successfully");
 
