@@ -65,9 +65,10 @@ namespace Backend
         public void Stop()
         {
             _listener.Close();
+            List<Connection> all;
             lock (_connections)
-                foreach (var conn in _connections.Values.ToList())
-                    Drop(conn);
+                all = _connections.Values.ToList();
+            all.ForEach(Drop);
         }
 
         private void Listen()
