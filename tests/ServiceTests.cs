@@ -243,7 +243,11 @@ namespace NotificationSender.Tests
         private static string Log(string name)
         {
             var log = Path.Combine(Home, "Logs", $"{name}_{DateTime.Now:yyyyMMdd}.log");
-            return File.Exists(log) ? File.ReadAllText(log) : "";
+            if (!File.Exists(log))
+                return "";
+            // Share writing, or the service's own appends to the log would fail while a test reads it
+            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
         }
 
         private static void WaitFor(Func<bool> condition, int seconds)
