@@ -69,9 +69,7 @@ namespace NotificationSender.Tests
         [Fact]
         public void ListenerQueuesAndPersistsANotifiedJobThatCannotBeSent()
         {
-            _backend = Backend.Program.Start("--token", Token);
-            _listener = new FeeSignalRListener();
-            _listener.Start();
+            StartListener();
 
             // WhatsApp Web refuses a phone without digits: Send throws, the job is re-queued and stays persisted
             Assert.Throws<InvalidOperationException>(() => new WhatsAppSeleniumSender().Send("no-phone", "Unsendable"));
@@ -83,9 +81,7 @@ namespace NotificationSender.Tests
         [Fact]
         public void HeartbeatReconnectsToTheHubAndResetsADeadBrowser()
         {
-            _backend = Backend.Program.Start("--token", Token);
-            _listener = new FeeSignalRListener();
-            _listener.Start();
+            StartListener();
             var heartbeat = DateTime.Now.AddSeconds(30);
             var logged = Log("FeeSignalRListener").Length;
             new WhatsAppSeleniumSender();
@@ -106,9 +102,7 @@ namespace NotificationSender.Tests
         [Fact]
         public void WorkerSendsHighPriorityBeforeOlderRegularJobs()
         {
-            _backend = Backend.Program.Start("--token", Token);
-            _listener = new FeeSignalRListener();
-            _listener.Start();
+            StartListener();
             new WhatsAppSeleniumSender();
 
             Call("notify", Job(5, "911000000005", "First", MessagePriority.Regular));
@@ -126,15 +120,13 @@ namespace NotificationSender.Tests
         [Fact]
         public void JobsPersistedOnDiskAreSentAtStartInPriorityOrder()
         {
-            _backend = Backend.Program.Start("--token", Token);
             PersistentQueueStore.Save(new[]
             {
                 JsonConvert.DeserializeObject<WhatsappNotificationJob>(Job(8, "911000000008", "Regular", MessagePriority.Regular, DateTime.Now.AddDays(-1))),
                 JsonConvert.DeserializeObject<WhatsappNotificationJob>(Job(9, "911000000009", "High", MessagePriority.HighPriority))
             }.ToList());
 
-            _listener = new FeeSignalRListener();
-            _listener.Start();
+            StartListener();
 
             WaitFor(() => Sent().Length == 2, 60);
             Assert.Equal(new[] { "911000000009|High", "911000000008|Regular" }, Sent());
@@ -207,6 +199,13 @@ namespace NotificationSender.Tests
             Assert.Single(kept, d => File.Exists(Path.Combine(d, "JalteZo.exe")));
             // JalteZo.exe is under 100 KB, so verification fails and the update is rolled back
             Assert.Contains("Update verification failed - rolling back", Log("UpdateManager").Substring(logged));
+        }
+
+        private void StartListener()
+        {
+            _backend = Backend.Program.Start("--token", Token);
+            _listener = new FeeSignalRListener();
+            _listener.Start();
         }
 
         private static string MakeZip()
