@@ -356,6 +356,7 @@ namespace NotificationSender
             catch (Exception ex)
             {
                 Error("Shell extraction failed", ex);
+                throw;
             }
         }
 
@@ -408,6 +409,7 @@ namespace NotificationSender
                 }
 
                 // Use most recent backup
+                Array.Sort(backupDirs); // backup_yyyyMMdd_HHmmss: the newest sorts last
                 var latestBackup = backupDirs[backupDirs.Length - 1];
                 Log($"?? Restoring from: {latestBackup}");
 

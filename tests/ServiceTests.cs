@@ -40,8 +40,7 @@ namespace NotificationSender.Tests
             if (_listener != null)
             {
                 _listener.Stop();
-                ((Thread)typeof(FeeSignalRListener).GetField("_workerThread", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .GetValue(_listener)).Join(TimeSpan.FromSeconds(60));
+                Worker().Join(TimeSpan.FromSeconds(60));
             }
             _backend?.Stop();
             WhatsAppSeleniumSender.CloseBrowser();
@@ -128,6 +127,15 @@ namespace NotificationSender.Tests
 
             StartListener();
 
+            // Both go in one batch. The service stops after the first is sent: Mono aborts the worker in its delay
+            WaitFor(() => !PersistentQueueStore.Load().Any(j => j.Id == 9), 60);
+            _listener.Stop();
+            Worker().Abort();
+            Assert.True(Worker().Join(TimeSpan.FromSeconds(10)));
+            // The store keeps the unsent job and not the sent one, so the next start sends each once
+            Assert.Equal(new long[] { 8 }, PersistentQueueStore.Load().Select(j => j.Id));
+            _listener = new FeeSignalRListener();
+            _listener.Start();
             WaitFor(() => Sent().Length == 2, 60);
             Assert.Equal(new[] { "911000000009|High", "911000000008|Regular" }, Sent());
         }
@@ -177,7 +185,7 @@ namespace NotificationSender.Tests
         }
 
         [Fact]
-        public void UpdateCheckerDownloadsBacksUpAndVerifiesAFoundUpdate()
+        public void UpdateCheckerDownloadsBacksUpAndRollsBackAFoundUpdate()
         {
             var zip = MakeZip();
             var updates = Path.Combine(Home, "Updates");
@@ -191,14 +199,15 @@ namespace NotificationSender.Tests
             var logged = Log("UpdateManager").Length;
             new UpdateManager().StartUpdateChecker();
 
-            WaitFor(() => Log("UpdateManager").Substring(logged).Contains("Update verification"), 30);
+            WaitFor(() => Log("UpdateManager").Substring(logged).Contains("Rollback completed"), 30);
             Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(Path.Combine(updates, "update_v9.9.9.zip")));
             // The new backup holds the executable; only the last 5 backups are kept
             var kept = Directory.GetDirectories(backups);
             Assert.Equal(5, kept.Length);
-            Assert.Single(kept, d => File.Exists(Path.Combine(d, "JalteZo.exe")));
-            // JalteZo.exe is under 100 KB, so verification fails and the update is rolled back
-            Assert.Contains("Update verification failed - rolling back", Log("UpdateManager").Substring(logged));
+            var newest = Assert.Single(kept, d => File.Exists(Path.Combine(d, "JalteZo.exe")));
+            // There is no Windows shell here to extract the zip, so the update is rolled back from the newest backup
+            Assert.Contains("Extraction failed - rolling back", Log("UpdateManager").Substring(logged));
+            Assert.Contains("Restoring from: " + newest, Log("UpdateManager").Substring(logged));
         }
 
         private void StartListener()
@@ -206,6 +215,11 @@ namespace NotificationSender.Tests
             _backend = Backend.Program.Start("--token", Token);
             _listener = new FeeSignalRListener();
             _listener.Start();
+        }
+
+        private Thread Worker()
+        {
+            return (Thread)typeof(FeeSignalRListener).GetField("_workerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_listener);
         }
 
         private static string MakeZip()

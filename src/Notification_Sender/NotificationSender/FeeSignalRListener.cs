@@ -38,6 +38,7 @@ namespace NotificationSender
         private readonly object _reconnectLock = new object();
         private volatile bool _isConnected;
         private DateTime _lastPersist = DateTime.MinValue;
+        private volatile List<WhatsappNotificationJob> _unsentBatch = new List<WhatsappNotificationJob>(); // taken from the queue, not yet sent: kept in the store
 
         private volatile bool _isLeader;
         private Thread _workerThread;
@@ -144,6 +145,7 @@ namespace NotificationSender
                             .ThenBy(j => j.Priority == MessagePriority.Regular ? j.CreatedAt : DateTime.MinValue)
                             .Take(batchSize)
                             .ToList();
+                        _unsentBatch = batch;
 
                         // 🔥 PUT BACK EXTRA ITEMS
                         for (int i = batchSize; i < temp.Count; i++)
@@ -174,9 +176,10 @@ namespace NotificationSender
                                 LogInfo($"[Message #{loopCounter}] {priorityLabel} Sending WhatsApp to {job.Phone}");
 
                                 SendFeeReceiptWhatsApp(job);
+                                _unsentBatch = batch.Skip(batch.IndexOf(job) + 1).ToList();
 
                                 // ✅ PERSIST AFTER EVERY SEND
-                                PersistentQueueStore.Save(_queue.ToList()); // not throttled: a sent job must leave the store
+                                PersistentQueueStore.Save(_queue.Concat(_unsentBatch).ToList()); // not throttled: a sent job must leave the store
 
                                 LogInfo($"[Message #{loopCounter}] ✅ Sent successfully");
 
@@ -186,13 +189,14 @@ namespace NotificationSender
 
                                 Thread.Sleep(delay);
                             }
-                            catch (Exception ex)
+                            catch (Exception ex) when (!(ex is ThreadAbortException)) // a stop aborts the thread: that is no send failure
                             {
                                 LogError($"[Message #{loopCounter}] Send failed for {job.Phone}", ex);
 
                                 // ✅ Re-queue failed message for retry
                                 // ✅ Preserve priority - DON'T downgrade HighPriority to Regular
                                 _queue.TryAdd(job);
+                                _unsentBatch = batch.Skip(batch.IndexOf(job) + 1).ToList();
                                 PersistQueue();
 
                                 // ✅ Trigger browser health check on send failure
@@ -221,7 +225,7 @@ namespace NotificationSender
 
                         Thread.Sleep(batchDelay);
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is ThreadAbortException))
                     {
                         LogError("Worker loop error", ex);
                         Thread.Sleep(5000);
@@ -401,7 +405,7 @@ namespace NotificationSender
                     {
                         WhatsAppSeleniumSender.HealthCheck();
                     }
-                    catch (Exception)
+                    catch (Exception ex) when (!(ex is ThreadAbortException))
                     {
                         LogWarning("Browser health check failed, attempting reset");
                         WhatsAppSeleniumSender.ResetBrowser();
@@ -414,7 +418,7 @@ namespace NotificationSender
                     // Success - exit retry loop
                     break;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
                     retryCount++;
                     LogError($"SendFeeReceiptWhatsApp attempt {retryCount}/3 failed for {job.Phone}", ex);
@@ -455,7 +459,7 @@ namespace NotificationSender
             if ((DateTime.Now - _lastPersist).TotalSeconds < 5)
                 return;
 
-            PersistentQueueStore.Save(_queue.ToList());
+            PersistentQueueStore.Save(_queue.Concat(_unsentBatch).ToList());
             _lastPersist = DateTime.Now;
         }
 
