@@ -129,7 +129,6 @@ namespace NotificationSender
 
                         int batchSize = rnd.Next(12, _batchSize);
 
-                        var batch = new List<WhatsappNotificationJob>();
                         var temp = new List<WhatsappNotificationJob>();
 
                         // 🔥 PULL UP TO BATCH SIZE
@@ -140,7 +139,7 @@ namespace NotificationSender
                         }
 
                         // 🔥 SORT BY PRIORITY (HIGH FIRST, REGULAR BY CREATION TIME)
-                        batch = temp
+                        var batch = temp
                             .OrderBy(j => j.Priority)
                             .ThenBy(j => j.Priority == MessagePriority.Regular ? j.CreatedAt : DateTime.MinValue)
                             .Take(batchSize)

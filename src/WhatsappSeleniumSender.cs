@@ -74,7 +74,7 @@ namespace NotificationSender
 
                 try
                 {
-                    var handles = _driver.WindowHandles;
+                    _ = _driver.WindowHandles;
                 }
                 catch (Exception ex)
                 {
