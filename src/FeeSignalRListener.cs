@@ -276,7 +276,7 @@ namespace NotificationSender
                         });
 
 
-                        // 🔥 KEY FIX — just enqueue, NEVER process here
+                        // 🔥 Just enqueue, NEVER process here
                         _hub.On<WhatsappNotificationJob>("Notify", job =>
                         {
                             if (_queue.TryAdd(job))
@@ -524,13 +524,13 @@ namespace NotificationSender
                 var jobs = JsonSerializer.Deserialize<List<WhatsappNotificationJob>>(json)
                            ?? new List<WhatsappNotificationJob>();
 
-                // 🔥 SAFETY FIX (for old stored data without timestamp)
+                // 🔥 Old stored data without timestamp
                 foreach (var j in jobs.Where(j => j.CreatedAt == default))
                 {
                     j.CreatedAt = DateTime.Now;
                 }
 
-                // 🔥 ORDERING FIX
+                // 🔥 HIGH FIRST, REGULAR BY CREATION TIME
                 return jobs
                     .OrderBy(j => j.Priority)
                     .ThenBy(j => j.Priority == MessagePriority.Regular ? j.CreatedAt : DateTime.MinValue)
