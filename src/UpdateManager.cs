@@ -8,7 +8,7 @@ using System.Configuration;
 namespace NotificationSender
 {
     /// <summary>
-    /// ?? UPDATE MANAGER
+    /// UPDATE MANAGER
     /// Handles automatic updates from server
     /// </summary>
     public class UpdateManager
@@ -624,7 +624,7 @@ namespace NotificationSender
     }
 
     /// <summary>
-    /// ?? Update Information
+    /// Update Information
     /// </summary>
     public class UpdateInfo
     {
